@@ -313,6 +313,7 @@ namespace Visual3DControls
             t3d.SetCameraZStartStopValues();
             t3d.PosistionCamera();
             t3d.BuildScene();
+            t3d.RaiseEvent(new RoutedEventArgs(ScrollPositionChangedEvent));
         }
         public double FlyingSpeed
         {
@@ -418,6 +419,8 @@ namespace Visual3DControls
         int methodFireCount = 0;
         void moveOneAnimation_CurrentTimeInvalidated(object sender, EventArgs e)
         {
+            // StopFlying stops a running flight through this clock.
+            flyingClock = sender as AnimationClock;
         }
 
         public void StopMovingPeice()
@@ -509,7 +512,7 @@ namespace Visual3DControls
 
                 // A tile outside the built range is not moved to the front. Only the tunnel
                 // scrolls to its ring.
-                if (index>ViewingRangeStopIndex || index<ViewRangeStartIndex)
+                if (index>=ViewingRangeStopIndex || index<ViewRangeStartIndex)
                 {
                     this.BeginAnimation(TunnelPanel3D.ScrollPositionProperty, clickedEleAnimation);
                     selectedIndex = (selectedIndex == index) ? -1 : index;
