@@ -118,11 +118,6 @@ namespace Visual3DControls.Panel3D.Internal
                 return _elements.IndexOf(element);
             }
 
-            public override bool Contains(UIElement element)
-            {
-                return _elements.Contains(element);
-            }
-
             public override void Remove(UIElement element)
             {
                 // The base only knows the placeholder, and removing it drops the element.
