@@ -373,7 +373,7 @@ namespace Visual3DControls
         {
             StopFlying();
             int visibleDepthInSets = (int)Math.Floor(Children.Count / (PeicesPerSide*3d));
-            int currentSet = (int)Math.Floor((double)(visibleDepthInSets * ScrollPosition));
+            int currentSet = (int)Math.Floor(visibleDepthInSets * ScrollPosition);
             double scrollToValue = 1 / (double)(visibleDepthInSets);
             double nextSetScrollValue=scrollToValue * (currentSet+1);
             double prevSetScrollValue=scrollToValue*(currentSet-1);
@@ -387,8 +387,7 @@ namespace Visual3DControls
             prevSetScrollValue = (prevSetScrollValue < 0) ? 0 : prevSetScrollValue;
 
 
-            DoubleAnimation zDA = new DoubleAnimation();
-            zDA = new DoubleAnimation
+            DoubleAnimation zDA = new DoubleAnimation
             {
                 To = isForward ? nextSetScrollValue : prevSetScrollValue,
                 AccelerationRatio = .2,
@@ -501,7 +500,6 @@ namespace Visual3DControls
                 int visibleDepthInSets = (int)Math.Floor(Children.Count / (PeicesPerSide*3d));
                 int clickedElement2DSetIndex = (int)Math.Floor((double)(_models.IndexOf(nextModel) / (PeicesPerSide*3)));
 
-                double currentZ = visibleDepthInSets * ScrollPosition;
                 double scrollToValue = (1 / (double)(visibleDepthInSets));
                 double calculatedValue = double.IsInfinity(scrollToValue) ? 0 : clickedElement2DSetIndex * scrollToValue; 
 
@@ -555,7 +553,7 @@ namespace Visual3DControls
                             sbClone.Children[0].SetValue(Storyboard.TargetProperty, nextModel);
                             sbClone.Children[1].SetValue(Storyboard.TargetProperty, nextModel);
                             sbClone.Children[2].SetValue(Storyboard.TargetProperty, nextModel);
-                            (((sbClone.Children[2] as DoubleAnimationUsingKeyFrames).KeyFrames[0]) as SplineDoubleKeyFrame).Value = ((t3DGrp.Children[0] as TranslateTransform3D).OffsetZ + PeicesPerSide - 1);
+                            (sbClone.Children[2] as DoubleAnimationUsingKeyFrames).KeyFrames[0].Value = ((t3DGrp.Children[0] as TranslateTransform3D).OffsetZ + PeicesPerSide - 1);
                             sbClone.Children[3].SetValue(Storyboard.TargetProperty, nextModel);
                             sbClone.Children[4].SetValue(Storyboard.TargetProperty, nextModel);
                             sbClone.Children[5].SetValue(Storyboard.TargetProperty, nextModel);
@@ -676,10 +674,9 @@ namespace Visual3DControls
          #region HitTesting
         void TunnelPanel3D_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            TunnelPanel3D sndr = (TunnelPanel3D)sender;
-            sndr.StopFlying();
+            StopFlying();
             
-                Point mousePosition = e.GetPosition(sndr._viewport);
+                Point mousePosition = e.GetPosition(_viewport);
                 // Only the nearest hit is used. HitTestDown stops at the first tile mesh it hits.
                 VisualTreeHelper.HitTest(_viewport, null,new HitTestResultCallback(HitTestDown), new PointHitTestParameters(mousePosition));
             
@@ -725,7 +722,6 @@ namespace Visual3DControls
                   methodFireCount++;
                   _viewport.RemoveAllModels();
 
-                  Viewport2DVisual3D lastViewPortElement = frontModel;
                   int currentIndex = ViewRangeStartIndex;
                   foreach (Viewport2DVisual3D model in _models.GetRange(ViewRangeStartIndex, ViewingRangeStopIndex - ViewRangeStartIndex))
                   {
@@ -821,12 +817,12 @@ namespace Visual3DControls
         private Transform3DGroup GetModelTransforms(int index)
         {
             Transform3DGroup tg3D = new Transform3DGroup();
-            RotateTransform3D rt3D = new RotateTransform3D();
+            RotateTransform3D rt3D;
             TranslateTransform3D tt3D = new TranslateTransform3D();
             tt3D.BeginAnimation(TranslateTransform3D.OffsetXProperty, null);
             tt3D.BeginAnimation(TranslateTransform3D.OffsetYProperty, null);
             tt3D.BeginAnimation(TranslateTransform3D.OffsetZProperty, null);
-            Vector3D peiceLocation = new Vector3D();
+            Vector3D peiceLocation;
             CalculatePeiceLocation(index,out peiceLocation,out rt3D);
             tt3D.OffsetX = peiceLocation.X;
             tt3D.OffsetY = peiceLocation.Y;
@@ -840,9 +836,9 @@ namespace Visual3DControls
         private Transform3DGroup GetSelectedModelTransform(int index)
         {
             Transform3DGroup tg3D = new Transform3DGroup();
-            RotateTransform3D rt3D = new RotateTransform3D();
+            RotateTransform3D rt3D;
             TranslateTransform3D tt3D = new TranslateTransform3D();
-            Vector3D peiceLocation = new Vector3D();
+            Vector3D peiceLocation;
             CalculatePeiceLocation(index, out peiceLocation, out rt3D);
             tt3D.OffsetZ = peiceLocation.Z + (PeicesPerSide-1);
             rt3D.Rotation = new AxisAngleRotation3D(new Vector3D(0, 1, 0), 0);
@@ -863,7 +859,7 @@ namespace Visual3DControls
             pieceRotation = new RotateTransform3D();
             double revolutionSize = PeicesPerSide * 2;
             double mod = (index + 1) / (double)(PeicesPerSide*3);
-            int modInt = (int)Math.Ceiling((double)mod);
+            int modInt = (int)Math.Ceiling(mod);
             // convertedIndex is the 1-based position inside its ring, from 1 to PeicesPerSide*3.
             // Example with PeicesPerSide=3: index 9 gives modInt=2 and convertedIndex = 9 - (18 -
             // 10) = 1, which is the first left-wall tile of ring 2.
