@@ -702,8 +702,8 @@ namespace Visual3DControls
         #region Logic
         public void BuildScene(Viewport2DVisual3D frontModel)
         {
-            int viewRangeStartIndex= ViewRangeStartIndex;
-            int viewRangeStopIndex= ViewingRangeStopIndex;
+            int previousViewRangeStartIndex= ViewRangeStartIndex;
+            int previousViewingRangeStopIndex= ViewingRangeStopIndex;
             SetViewRangeStartStopIndex();
 
             ViewRangeStartIndex = (ViewRangeStartIndex < 0) ? 0 : ViewRangeStartIndex;
@@ -717,7 +717,7 @@ namespace Visual3DControls
           {
               // A rebuild only happens when the visible range changed or needsUpdate was set. A
               // ScrollPosition change that stays inside the same rings does not rebuild the scene.
-              if (viewRangeStartIndex != ViewRangeStartIndex || viewRangeStopIndex != ViewingRangeStopIndex || needsUpdate)
+              if (previousViewRangeStartIndex != ViewRangeStartIndex || previousViewingRangeStopIndex != ViewingRangeStopIndex || needsUpdate)
               {
                   methodFireCount++;
                   _viewport.RemoveAllModels();
