@@ -48,14 +48,13 @@ namespace Visual3DClient
         /// </summary>
         private Brush GetRandomBrush()
         {
-            Random r = random;
             // The upper bound is exclusive, so each value is 0–255 and fits a byte.
-            byte bB = (byte)r.Next(0, 256);
-            byte gB = (byte)r.Next(0, 256);
-            byte rB = (byte)r.Next(0, 256);
+            byte red = (byte)random.Next(0, 256);
+            byte green = (byte)random.Next(0, 256);
+            byte blue = (byte)random.Next(0, 256);
             // Alpha is random too, so buttons range from fully transparent to opaque.
-            byte aB = (byte)r.Next(0, 256);
-            return new SolidColorBrush(Color.FromArgb(aB, bB, gB, rB));
+            byte alpha = (byte)random.Next(0, 256);
+            return new SolidColorBrush(Color.FromArgb(alpha, red, green, blue));
         }
 
         private void FlyBackward_Click(object sender, RoutedEventArgs e)
